@@ -140,6 +140,8 @@ namespace RemoveOldVSPKService
                 try
                 {
                     ServiceController service = new System.ServiceProcess.ServiceController("vspksrv");
+                    //the constructor looks nothing up: Status throws when the service is not installed
+                    ServiceControllerStatus status = service.Status;
                     serviceExists = true;
                 }
                 catch
