@@ -106,8 +106,8 @@ namespace RemoveOldVSPKService
                 if (uninstallKey != null)
                 {
                     uninstallKey.Close();
-                    RegistryKey uninstrKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class", true);
-                    uninstrKey.DeleteSubKeyTree(@"{BA9CC090-2060-4D49-873B-3280001D380B}");
+                    RegistryKey classKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class", true);
+                    classKey.DeleteSubKeyTree(@"{BA9CC090-2060-4D49-873B-3280001D380B}");
                 }
             }
             catch (Exception ex)
