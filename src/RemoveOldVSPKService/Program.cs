@@ -139,7 +139,7 @@ namespace RemoveOldVSPKService
                 bool serviceExists = false;
                 try
                 {
-                    ServiceController service = new System.ServiceProcess.ServiceController("vspksrv");
+                    ServiceController service = new ServiceController("vspksrv");
                     //the constructor looks nothing up: Status throws when the service is not installed
                     ServiceControllerStatus status = service.Status;
                     serviceExists = true;
